@@ -1083,7 +1083,7 @@ namespace ELNEVEX.ScrapBank
             return NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
         }
 
-        private static void ShowHostResult(string text, bool warning)
+        internal static void ShowHostResult(string text, bool warning)
         {
             try
             {

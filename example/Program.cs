@@ -1,0 +1,124 @@
+// The start: does the loader's part (creates the Plugin as the loader does) and the player's (types
+// lines into the ship terminal and prints the screen), on the stand-in game in stubs/.
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using BepInEx;
+using ELNEVEX.ScrapBank;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace ScrapBankExample
+{
+    public static class ExampleGame
+    {
+        /// <summary>
+        /// Makes the game's scene as host on the save kept in saveFolder, with the loader's plug-in,
+        /// the ship's scrap from shipFile, landed on the moon when one is named (in orbit at
+        /// Experimentation otherwise), and runs the first frame.
+        /// </summary>
+        public static Terminal StartHost(string saveFolder, string shipFile, string moon, float companyBuyingRate)
+        {
+            EngineLoop.Reset();
+            Directory.CreateDirectory(saveFolder);
+            Application.persistentDataPath = saveFolder;
+            Paths.ConfigPath = Path.Combine(saveFolder, "config");
+
+            new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            GameNetworkManager game = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+            // The loader's part: a GameObject of its own, with the plug-in added to it.
+            new GameObject("BepInEx_Manager").AddComponent(typeof(Plugin));
+            game.StartHost();
+
+            GameObject systems = new GameObject("Systems");
+            StartOfRound round = systems.AddComponent<StartOfRound>();
+            round.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
+            round.currentLevel.PlanetName = moon ?? "41 Experimentation";
+            round.inShipPhase = moon == null;
+            round.companyBuyingRate = companyBuyingRate;
+            systems.AddComponent<TimeOfDay>();
+            systems.AddComponent<HUDManager>();
+            Terminal terminal = new GameObject("Terminal").AddComponent<Terminal>();
+
+            foreach (string raw in File.ReadAllLines(shipFile))
+            {
+                string[] fields = raw.Split(',');
+                if (raw.TrimStart().StartsWith("#") || fields.Length < 2)
+                    continue;
+                string mark = fields.Length > 2 ? fields[2].Trim().ToLowerInvariant() : string.Empty;
+                GrabbableObject item = round.SpawnShipItem(fields[0].Trim(), int.Parse(fields[1].Trim(), CultureInfo.InvariantCulture), mark != "tool");
+                item.isHeld = mark == "held";
+            }
+
+            EngineLoop.Step();
+            return terminal;
+        }
+
+        /// <summary>The player types the line and presses ENTER.</summary>
+        public static void Enter(Terminal terminal, string line)
+        {
+            terminal.Type(line);
+            terminal.OnSubmit();
+        }
+    }
+
+    internal static class Program
+    {
+        private static int Main(string[] args)
+        {
+            string save = "save";
+            string ship = Path.Combine(AppContext.BaseDirectory, "ship.txt");
+            string moon = null;
+            float rate = 1f;
+            for (int i = 0; i + 1 < args.Length; i += 2)
+            {
+                switch (args[i])
+                {
+                    case "--save": save = args[i + 1]; break;
+                    case "--ship": ship = args[i + 1]; break;
+                    case "--moon": moon = args[i + 1]; break;
+                    case "--rate": rate = float.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
+                    default:
+                        Console.Error.WriteLine("Use: [--save DIR] [--ship FILE] [--moon NAME] [--rate 0.0-1.0]");
+                        return 2;
+                }
+            }
+
+            Terminal terminal = ExampleGame.StartHost(save, ship, moon, rate);
+
+            // Lines are read on their own thread so the frames run while the player is typing.
+            BlockingCollection<string> input = new BlockingCollection<string>();
+            new Thread(() =>
+            {
+                string line;
+                while ((line = Console.ReadLine()) != null)
+                    input.Add(line);
+                input.CompleteAdding();
+            }) { IsBackground = true }.Start();
+
+            string shown = null;
+            Stopwatch sinceInput = Stopwatch.StartNew();
+            while (!input.IsCompleted || sinceInput.Elapsed.TotalSeconds < 1.5)
+            {
+                if (input.TryTake(out string line, 16))
+                {
+                    Console.WriteLine("> " + line);
+                    ExampleGame.Enter(terminal, line);
+                    sinceInput.Restart();
+                }
+
+                EngineLoop.Step();
+                if (terminal.screenText.text != shown)
+                {
+                    shown = terminal.screenText.text;
+                    Console.WriteLine(shown.TrimEnd('\n') + "\n" + new string('-', 40));
+                }
+            }
+
+            return 0;
+        }
+    }
+}

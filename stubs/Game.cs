@@ -1,0 +1,217 @@
+// Stand-in for the game's own classes that the plug-in reads and patches, with the game's type and
+// member names: the ship terminal and its nodes, scrap items, the round, the quota, the HUD and the
+// game's network manager. What the player would see on the HUD is printed. A method that the
+// plug-in patches is marked NoInlining so that no caller skips the patch.
+using System;
+using System.Runtime.CompilerServices;
+using GameNetcodeStuff;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace TMPro
+{
+    public class TMP_InputField
+    {
+        public string text = string.Empty;
+    }
+}
+
+namespace GameNetcodeStuff
+{
+    public class PlayerControllerB : NetworkBehaviour
+    {
+    }
+}
+
+public class TerminalNode : ScriptableObject
+{
+    public string displayText = string.Empty;
+    public bool clearPreviousText;
+    public int maxCharactersToType = 25;
+}
+
+public class Terminal : NetworkBehaviour
+{
+    public TMP_InputField screenText = new TMP_InputField();
+    public int textAdded;
+    public int groupCredits = 60;
+
+    private TerminalNode helpNode;
+    private TerminalNode unknownNode;
+
+    private void Awake()
+    {
+        helpNode = ScriptableObject.CreateInstance<TerminalNode>();
+        helpNode.clearPreviousText = true;
+        helpNode.displayText =
+            ">MOONS\nList the moons the autopilot can route to.\n\n" +
+            ">STORE\nBrowse the ship's catalogue of tools.\n\n" +
+            ">BESTIARY\nRead the notes on creatures met so far.\n\n" +
+            ">OTHER\nList the other commands.\n\n" +
+            ">STORAGE\nSee what is kept in storage.\n\n";
+        unknownNode = ScriptableObject.CreateInstance<TerminalNode>();
+        unknownNode.displayText = "[There was no action supplied with the word.]\n\n";
+    }
+
+    /// <summary>The player's keys: the text goes on the screen after what is shown.</summary>
+    public void Type(string text)
+    {
+        screenText.text += text;
+        textAdded += text.Length;
+    }
+
+    public void OnSubmit()
+    {
+        LoadNewNode(ParsePlayerSentence());
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private TerminalNode ParsePlayerSentence()
+    {
+        string all = screenText.text;
+        string typed = all.Substring(all.Length - Math.Min(textAdded, all.Length)).Trim();
+        return string.Equals(typed, "help", StringComparison.OrdinalIgnoreCase) ? helpNode : unknownNode;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LoadNewNode(TerminalNode node)
+    {
+        screenText.text = node.clearPreviousText ? node.displayText : screenText.text + "\n\n" + node.displayText;
+        textAdded = 0;
+    }
+}
+
+public class Item : ScriptableObject
+{
+    public string itemName = string.Empty;
+    public bool isScrap;
+}
+
+public class GrabbableObject : NetworkBehaviour
+{
+    public Item itemProperties;
+    public int scrapValue;
+    public bool isInShipRoom;
+    public bool isHeld;
+    public bool isPocketed;
+    public PlayerControllerB playerHeldBy;
+
+    public void SetScrapValue(int setValueTo)
+    {
+        scrapValue = setValueTo;
+    }
+}
+
+public class SelectableLevel : ScriptableObject
+{
+    public string PlanetName = string.Empty;
+}
+
+public class StartOfRound : NetworkBehaviour
+{
+    public static StartOfRound Instance;
+
+    public SelectableLevel currentLevel;
+    public bool inShipPhase = true;
+    public bool travellingToNewLevel;
+    public float companyBuyingRate = 0.3f;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start()
+    {
+    }
+
+    /// <summary>Stands in for the game's Instantiate of an item's prefab and its Spawn on the host:
+    /// an item on the ship's floor.</summary>
+    public GrabbableObject SpawnShipItem(string itemName, int scrapValue, bool isScrap)
+    {
+        GameObject go = new GameObject(itemName + "(Clone)");
+        NetworkObject networkObject = go.AddComponent<NetworkObject>();
+        GrabbableObject item = go.AddComponent<GrabbableObject>();
+        item.itemProperties = ScriptableObject.CreateInstance<Item>();
+        item.itemProperties.itemName = itemName;
+        item.itemProperties.isScrap = isScrap;
+        item.SetScrapValue(scrapValue);
+        item.isInShipRoom = true;
+        networkObject.Spawn();
+        return item;
+    }
+}
+
+public class TimeOfDay : NetworkBehaviour
+{
+    public static TimeOfDay Instance;
+
+    public int quotaFulfilled;
+    public int profitQuota = 130;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    /// <summary>Redraws the ship's quota monitor.</summary>
+    public void UpdateProfitQuotaCurrentTime()
+    {
+        Console.WriteLine($"[Monitor] PROFIT QUOTA: ${quotaFulfilled} / ${profitQuota}");
+    }
+}
+
+public class HUDManager : NetworkBehaviour
+{
+    public static HUDManager Instance;
+
+    public AudioClip addToScrapTotalSFX;
+    public AudioClip finishAddingToTotalSFX;
+    public AudioClip reachedQuotaSFX;
+    public AudioClip globalNotificationSFX;
+    public AudioSource UIAudio;
+
+    private void Awake()
+    {
+        Instance = this;
+        UIAudio = gameObject.AddComponent<AudioSource>();
+        addToScrapTotalSFX = AudioClip.Create("AddToScrapTotal", 22050, 1, 44100, false);
+        finishAddingToTotalSFX = AudioClip.Create("FinishAddingToTotal", 44100, 1, 44100, false);
+        reachedQuotaSFX = AudioClip.Create("ReachedQuota", 44100, 1, 44100, false);
+        globalNotificationSFX = AudioClip.Create("GlobalNotification", 22050, 1, 44100, false);
+    }
+
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
+    {
+        Console.WriteLine($"[HUD {(isWarning ? "warning" : "tip")}] {headerText}: {bodyText.Replace("\n", " / ")}");
+    }
+
+    public void DisplayCreditsEarning(int creditsEarned, GrabbableObject[] objectsSold, int newGroupCredits)
+    {
+        Console.WriteLine($"[HUD popup] Paid ${creditsEarned} for {objectsSold.Length} item(s). Credits: ${newGroupCredits}");
+    }
+}
+
+public class GameNetworkManager : MonoBehaviour
+{
+    public static GameNetworkManager Instance;
+
+    public string currentSaveFileName = "LCSaveFile1";
+    public bool isHostingGame;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    /// <summary>Starts the lobby as host on the chosen save; a new save gets its file at once.</summary>
+    public void StartHost()
+    {
+        NetworkManager.Singleton.StartHost();
+        isHostingGame = true;
+        if (!ES3.FileExists(currentSaveFileName))
+            ES3.Save("FileGameVers", 1, currentSaveFileName);
+    }
+}
