@@ -383,7 +383,7 @@ namespace ELNEVEX.ScrapBank
                 return true;
             }
 
-            if (command == "sell")
+            if (command == "sell" && ScrapBankConfig.EnableSellAlias.Value)
             {
                 output = Sell(parts, 1);
                 return true;
