@@ -480,9 +480,9 @@ namespace ELNEVEX.ScrapBank
                 }
 
                 ClearPendingItem();
-                _activeListPage = page;
+                _activeListPage = ScrapBankManager.ClampShipScrapListPage(page);
                 _listSelectionMode = true;
-                return ScrapBankManager.BuildShipScrapList(page);
+                return ScrapBankManager.BuildShipScrapList(_activeListPage);
             }
 
             if (token == "item")
