@@ -171,6 +171,8 @@ namespace UnityEngine
 
         public static void Step()
         {
+            // A routine started during this frame takes its next step in the next frame.
+            Coroutine[] running = Coroutines.ToArray();
             foreach (MonoBehaviour behaviour in NotStarted.ToArray())
             {
                 if (!behaviour.isActiveAndEnabled)
@@ -185,7 +187,7 @@ namespace UnityEngine
                     Invoke(behaviour, "Update");
             }
 
-            foreach (Coroutine coroutine in Coroutines.ToArray())
+            foreach (Coroutine coroutine in running)
             {
                 if (!coroutine.Owner.isActiveAndEnabled || !coroutine.Advance())
                     Coroutines.Remove(coroutine);
