@@ -17,8 +17,9 @@ namespace ScrapBankExample
     {
         /// <summary>
         /// Makes the game's scene as host on the save kept in saveFolder, with the loader's plug-in,
-        /// the ship's scrap from shipFile, landed on the moon when one is named (in orbit at
-        /// Experimentation otherwise), and runs the first frame.
+        /// landed on the moon when one is named (in orbit at Experimentation otherwise), and runs the
+        /// first frame, where the round reads the save. A save with no ship yet gets the ship's scrap
+        /// from shipFile.
         /// </summary>
         public static Terminal StartHost(string saveFolder, string shipFile, string moon, float companyBuyingRate)
         {
@@ -43,7 +44,8 @@ namespace ScrapBankExample
             systems.AddComponent<HUDManager>();
             Terminal terminal = new GameObject("Terminal").AddComponent<Terminal>();
 
-            foreach (string raw in File.ReadAllLines(shipFile))
+            bool newShip = !ES3.KeyExists("shipGrabbableItemNames", game.currentSaveFileName);
+            foreach (string raw in newShip ? File.ReadAllLines(shipFile) : new string[0])
             {
                 string[] fields = raw.Split(',');
                 if (raw.TrimStart().StartsWith("#") || fields.Length < 2)
@@ -55,6 +57,35 @@ namespace ScrapBankExample
 
             EngineLoop.Step();
             return terminal;
+        }
+
+        /// <summary>The host's actions: !route MOON, !lever, !leave (the game saves), !save, !quit
+        /// (leave the game; true to end), !fired. Any other line is typed into the terminal.</summary>
+        public static bool Act(Terminal terminal, string line)
+        {
+            StartOfRound round = StartOfRound.Instance;
+            string[] words = line.Trim().Split(new[] { ' ' }, 2);
+            switch (words[0].ToLowerInvariant())
+            {
+                case "!route":
+                    round.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
+                    round.currentLevel.PlanetName = words.Length > 1 ? words[1] : "71 Gordion";
+                    break;
+                case "!lever": round.StartGame(); break;
+                case "!leave": round.ShipHasLeft(); break;
+                case "!save": GameNetworkManager.Instance.SaveGame(); break;
+                case "!quit":
+                    GameNetworkManager.Instance.Disconnect();
+                    return true;
+                case "!fired":
+                    round.ResetShip();
+                    GameNetworkManager.Instance.ResetSavedGameValues();
+                    break;
+                default:
+                    Enter(terminal, line);
+                    break;
+            }
+            return false;
         }
 
         /// <summary>The player types the line and presses ENTER.</summary>
@@ -106,7 +137,8 @@ namespace ScrapBankExample
                 if (input.TryTake(out string line, 16))
                 {
                     Console.WriteLine("> " + line);
-                    ExampleGame.Enter(terminal, line);
+                    if (ExampleGame.Act(terminal, line))
+                        return 0;
                     sinceInput.Restart();
                 }
 

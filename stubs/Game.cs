@@ -122,9 +122,56 @@ public class StartOfRound : NetworkBehaviour
         Instance = this;
     }
 
+    /// <summary>On the host the round reads its save: the credits, the quota and the ship's items.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
+        if (!NetworkManager.Singleton.IsServer)
+            return;
+        string file = GameNetworkManager.Instance.currentSaveFileName;
+        UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits = ES3.Load("GroupCredits", file, 60);
+        TimeOfDay.Instance.quotaFulfilled = ES3.Load("QuotaFulfilled", file, 0);
+        TimeOfDay.Instance.profitQuota = ES3.Load("ProfitQuota", file, 130);
+        LoadShipGrabbableItems();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void LoadShipGrabbableItems()
+    {
+        string file = GameNetworkManager.Instance.currentSaveFileName;
+        string[] names = ES3.Load("shipGrabbableItemNames", file, new string[0]);
+        int[] values = ES3.Load("shipScrapValues", file, new int[0]);
+        bool[] scrap = ES3.Load("shipItemIsScrap", file, new bool[0]);
+        for (int i = 0; i < names.Length; i++)
+            SpawnShipItem(names[i], values[i], scrap[i]);
+    }
+
+    /// <summary>The lever: the ship lands on the current moon.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartGame()
+    {
+        inShipPhase = false;
+    }
+
+    /// <summary>The ship is back in orbit, and the host saves as at the end of a day.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShipHasLeft()
+    {
+        inShipPhase = true;
+        GameNetworkManager.Instance.SaveGame();
+    }
+
+    /// <summary>After the crew is fired: an empty ship, a new save's credits and quota.</summary>
+    public void ResetShip()
+    {
+        foreach (GrabbableObject item in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
+        {
+            if (item.isInShipRoom && item.NetworkObject.IsSpawned)
+                item.NetworkObject.Despawn();
+        }
+        UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits = 60;
+        TimeOfDay.Instance.quotaFulfilled = 0;
+        TimeOfDay.Instance.profitQuota = 130;
     }
 
     /// <summary>Stands in for the game's Instantiate of an item's prefab and its Spawn on the host:
@@ -213,5 +260,52 @@ public class GameNetworkManager : MonoBehaviour
         isHostingGame = true;
         if (!ES3.FileExists(currentSaveFileName))
             ES3.Save("FileGameVers", 1, currentSaveFileName);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SaveGame()
+    {
+        if (!isHostingGame)
+            return;
+        SaveGameValues();
+        SaveItemsInShip();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void SaveGameValues()
+    {
+        ES3.Save("GroupCredits", UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits, currentSaveFileName);
+        ES3.Save("QuotaFulfilled", TimeOfDay.Instance.quotaFulfilled, currentSaveFileName);
+        ES3.Save("ProfitQuota", TimeOfDay.Instance.profitQuota, currentSaveFileName);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void SaveItemsInShip()
+    {
+        GrabbableObject[] items = Array.FindAll(UnityEngine.Object.FindObjectsOfType<GrabbableObject>(), g => g.isInShipRoom && g.NetworkObject.IsSpawned);
+        ES3.Save("shipGrabbableItemNames", Array.ConvertAll(items, g => g.itemProperties.itemName), currentSaveFileName);
+        ES3.Save("shipScrapValues", Array.ConvertAll(items, g => g.scrapValue), currentSaveFileName);
+        ES3.Save("shipItemIsScrap", Array.ConvertAll(items, g => g.itemProperties.isScrap), currentSaveFileName);
+    }
+
+    /// <summary>Leaves the game; a host saves as it leaves.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Disconnect()
+    {
+        SaveGame();
+        NetworkManager.Singleton.Shutdown();
+        isHostingGame = false;
+    }
+
+    /// <summary>Puts the save's credits, quota and ship back to a new save's.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ResetSavedGameValues()
+    {
+        ES3.Save("GroupCredits", 60, currentSaveFileName);
+        ES3.Save("QuotaFulfilled", 0, currentSaveFileName);
+        ES3.Save("ProfitQuota", 130, currentSaveFileName);
+        ES3.DeleteKey("shipGrabbableItemNames", currentSaveFileName);
+        ES3.DeleteKey("shipScrapValues", currentSaveFileName);
+        ES3.DeleteKey("shipItemIsScrap", currentSaveFileName);
     }
 }

@@ -63,6 +63,13 @@ namespace Unity.Netcode
             return true;
         }
 
+        public void Shutdown()
+        {
+            IsServer = IsClient = IsListening = false;
+            CustomMessagingManager = null;
+            _clients.Clear();
+        }
+
         /// <summary>Hands a named message to the peers it is for; with no client connected, a host's
         /// message to clients goes nowhere.</summary>
         internal virtual void Send(string name, ulong clientId, byte[] payload)
