@@ -52,6 +52,7 @@ namespace ScrapBank.Tests
         {
             Start();
             ES3.Save<long>(SaveStore.BalanceKey, 750L, "LCSaveFile1");
+            BankState.ResetLocal();
             Assert.Contains("Scrap Money : $750", Enter("scrapmoney"));
             BankState.RecoveryRequired = true;
             Assert.Contains("Scrap Money : $750\nSTATUS : RECOVERY REQUIRED", Enter("bank balance"));
@@ -170,6 +171,7 @@ namespace ScrapBank.Tests
         {
             Start(moon: Company, rate: 0.3f, config: new[] { "[Terminal]", "EnableSellAlias = true" });
             ES3.Save<long>(SaveStore.BalanceKey, 1000L, "LCSaveFile1");
+            BankState.ResetLocal();
 
             // Truncated toward zero: $101 at 30% pays $30 and takes all $101.
             Assert.Contains("SALE COMPLETE\nBank used: $101\nRate: 30%\nReceived: $30\nBalance: $899", Enter("sell 101"));
@@ -199,8 +201,8 @@ namespace ScrapBank.Tests
             ES3.Save<long>(SaveStore.BalanceKey, 1000L, "LCSaveFile1");
             Assert.Contains("SELL is only available at The Company.", Enter("banksell all"));
 
+            // The second start continues the save and loads its $1,000.
             Start(moon: Company, rate: 0.001f);
-            ES3.Save<long>(SaveStore.BalanceKey, 100L, "LCSaveFile1");
             Assert.Contains("Current Company rate (0%) would pay $0.", Enter("banksell 100"));
             Assert.Equal(60, Terminal.groupCredits);
         }
@@ -210,6 +212,7 @@ namespace ScrapBank.Tests
         {
             Start(moon: Company);
             ES3.Save<long>(SaveStore.BalanceKey, 100L, "LCSaveFile1");
+            BankState.ResetLocal();
             Assert.Contains("[There was no action supplied with the word.]", Enter("sell all"));
             Assert.Equal(60, Terminal.groupCredits);
             Assert.Contains("SALE COMPLETE", Enter("scrapsell all"));
