@@ -19,20 +19,40 @@ namespace ScrapBankExample
         /// Makes the game's scene as host on the save kept in saveFolder, with the loader's plug-in,
         /// landed on the moon when one is named (in orbit at Experimentation otherwise), and runs the
         /// first frame, where the round reads the save. A save with no ship yet gets the ship's scrap
-        /// from shipFile.
+        /// from shipFile. With a port, clients can join on it.
         /// </summary>
-        public static Terminal StartHost(string saveFolder, string shipFile, string moon, float companyBuyingRate)
+        public static Terminal StartHost(string saveFolder, string shipFile, string moon, float companyBuyingRate, ushort port = 0)
+        {
+            return StartGame(saveFolder, shipFile, moon, companyBuyingRate, port, false);
+        }
+
+        /// <summary>Joins the host on the port as a client; the folder holds the client's settings.</summary>
+        public static Terminal StartClient(string folder, string moon, float companyBuyingRate, ushort port)
+        {
+            return StartGame(folder, null, moon, companyBuyingRate, port, true);
+        }
+
+        private static Terminal StartGame(string saveFolder, string shipFile, string moon, float companyBuyingRate, ushort port, bool client)
         {
             EngineLoop.Reset();
             Directory.CreateDirectory(saveFolder);
             Application.persistentDataPath = saveFolder;
             Paths.ConfigPath = Path.Combine(saveFolder, "config");
 
-            new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            NetworkManager network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            network.Port = port;
             GameNetworkManager game = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
             // The loader's part: a GameObject of its own, with the plug-in added to it.
             new GameObject("BepInEx_Manager").AddComponent(typeof(Plugin));
-            game.StartHost();
+            if (client)
+            {
+                if (!network.StartClient())
+                    throw new IOException("No host answered on port " + port + ".");
+            }
+            else
+            {
+                game.StartHost();
+            }
 
             GameObject systems = new GameObject("Systems");
             StartOfRound round = systems.AddComponent<StartOfRound>();
@@ -44,7 +64,7 @@ namespace ScrapBankExample
             systems.AddComponent<HUDManager>();
             Terminal terminal = new GameObject("Terminal").AddComponent<Terminal>();
 
-            bool newShip = !ES3.KeyExists("shipGrabbableItemNames", game.currentSaveFileName);
+            bool newShip = !client && !ES3.KeyExists("shipGrabbableItemNames", game.currentSaveFileName);
             foreach (string raw in newShip ? File.ReadAllLines(shipFile) : new string[0])
             {
                 string[] fields = raw.Split(',');
@@ -104,6 +124,8 @@ namespace ScrapBankExample
             string ship = Path.Combine(AppContext.BaseDirectory, "ship.txt");
             string moon = null;
             float rate = 1f;
+            ushort port = 0;
+            bool client = false;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -112,13 +134,17 @@ namespace ScrapBankExample
                     case "--ship": ship = args[i + 1]; break;
                     case "--moon": moon = args[i + 1]; break;
                     case "--rate": rate = float.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
+                    case "--host": port = ushort.Parse(args[i + 1]); break;
+                    case "--client": port = ushort.Parse(args[i + 1]); client = true; break;
                     default:
-                        Console.Error.WriteLine("Use: [--save DIR] [--ship FILE] [--moon NAME] [--rate 0.0-1.0]");
+                        Console.Error.WriteLine("Use: [--save DIR] [--ship FILE] [--moon NAME] [--rate 0.0-1.0] [--host PORT | --client PORT]");
                         return 2;
                 }
             }
 
-            Terminal terminal = ExampleGame.StartHost(save, ship, moon, rate);
+            Terminal terminal = client
+                ? ExampleGame.StartClient(save, moon, rate, port)
+                : ExampleGame.StartHost(save, ship, moon, rate, port);
 
             // Lines are read on their own thread so the frames run while the player is typing.
             BlockingCollection<string> input = new BlockingCollection<string>();

@@ -101,6 +101,25 @@ public class GrabbableObject : NetworkBehaviour
     {
         scrapValue = setValueTo;
     }
+
+    protected internal override void OnSynchronize(FastBufferWriter writer)
+    {
+        writer.WriteValueSafe(itemProperties.itemName);
+        writer.WriteValueSafe(itemProperties.isScrap);
+        writer.WriteValueSafe(scrapValue);
+        writer.WriteValueSafe(isInShipRoom);
+        writer.WriteValueSafe(isHeld);
+    }
+
+    protected internal override void OnSynchronize(FastBufferReader reader)
+    {
+        itemProperties = ScriptableObject.CreateInstance<Item>();
+        reader.ReadValueSafe(out itemProperties.itemName);
+        reader.ReadValueSafe(out itemProperties.isScrap);
+        reader.ReadValueSafe(out scrapValue);
+        reader.ReadValueSafe(out isInShipRoom);
+        reader.ReadValueSafe(out isHeld);
+    }
 }
 
 public class SelectableLevel : ScriptableObject

@@ -31,11 +31,15 @@ namespace UnityEngine
             {
                 GameObject.Scene.Remove(go);
                 foreach (Component c in go.components)
+                {
                     c.destroyed = true;
+                    EngineLoop.Invoke(c, "OnDestroy");
+                }
             }
             else if (obj is Component component)
             {
                 component.gameObject.components.Remove(component);
+                EngineLoop.Invoke(component, "OnDestroy");
             }
         }
 
