@@ -34,6 +34,14 @@ namespace ScrapBank.Tests
         /// first.</summary>
         protected Terminal Start(string ship = Ship, string moon = null, float rate = 1f, params string[] config)
         {
+            Terminal = ExampleGame.StartHost(Folder, Prepare(ship, config), moon, rate);
+            return Terminal;
+        }
+
+        /// <summary>Clears what the last game left in the plug-in's static state and writes the ship
+        /// and config files; returns the ship file.</summary>
+        protected string Prepare(string ship, string[] config)
+        {
             new Harmony("tests").UnpatchAll(PluginInfo.PLUGIN_GUID);
             foreach (Type type in new[] { typeof(TerminalPatch), typeof(ScrapBankManager), typeof(BankState) })
             {
@@ -53,8 +61,7 @@ namespace ScrapBank.Tests
                 File.WriteAllLines(Path.Combine(Folder, "config", PluginInfo.PLUGIN_GUID + ".cfg"), config);
             string shipFile = Path.Combine(Folder, "ship.txt");
             File.WriteAllText(shipFile, ship);
-            Terminal = ExampleGame.StartHost(Folder, shipFile, moon, rate);
-            return Terminal;
+            return shipFile;
         }
 
         protected string Enter(string line)
@@ -74,7 +81,7 @@ namespace ScrapBank.Tests
 
         protected static string[] ShipNames() => ShipScrap().Select(g => g.itemProperties.itemName).OrderBy(n => n).ToArray();
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Console.SetOut(_console);
             EngineLoop.Reset();
