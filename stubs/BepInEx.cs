@@ -72,16 +72,16 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
+        private readonly string _sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) => _sourceName = sourceName;
 
         public void LogDebug(object data) => Write("Debug", data);
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
 
-        private void Write(string level, object data) => Console.Error.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        private void Write(string level, object data) => Console.Error.WriteLine($"[{level,-7}:{_sourceName}] {data}");
     }
 }
 

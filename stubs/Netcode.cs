@@ -45,9 +45,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
 
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
-        public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => _clients;
@@ -77,7 +74,7 @@ namespace Unity.Netcode
                 _listener = new TcpListener(IPAddress.Parse(Address), Port);
                 _listener.Start();
             }
-            IsServer = IsClient = IsListening = true;
+            IsServer = true;
             LocalClientId = ServerClientId;
             _clients.Add(ServerClientId);
             CustomMessagingManager = new CustomMessagingManager(this);
@@ -105,14 +102,13 @@ namespace Unity.Netcode
                     Thread.Sleep(100);
                 }
             }
-            IsClient = IsListening = true;
             CustomMessagingManager = new CustomMessagingManager(this);
             return true;
         }
 
         public void Shutdown()
         {
-            IsServer = IsClient = IsListening = false;
+            IsServer = false;
             CustomMessagingManager = null;
             _clients.Clear();
             _listener?.Stop();
@@ -276,8 +272,6 @@ namespace Unity.Netcode
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
 
-        public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
-
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
             _manager.Send(messageName, clientId, messageStream.ToArray());
@@ -310,8 +304,6 @@ namespace Unity.Netcode
             _stream = new MemoryStream(Math.Max(0, size));
             _writer = new BinaryWriter(_stream);
         }
-
-        public int Length => (int)_stream.Length;
 
         public void WriteValueSafe(in long value) => _writer.Write(value);
         public void WriteValueSafe(in ulong value) => _writer.Write(value);

@@ -52,8 +52,6 @@ namespace UnityEngine
                 .OfType<T>()
                 .ToArray();
         }
-
-        public override string ToString() => name;
     }
 
     public sealed class GameObject : Object
@@ -67,10 +65,7 @@ namespace UnityEngine
             Scene.Add(this);
         }
 
-        public bool activeSelf { get; private set; } = true;
-        public bool activeInHierarchy => activeSelf && !destroyed;
-
-        public void SetActive(bool value) => activeSelf = value;
+        public bool activeInHierarchy => !destroyed;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
