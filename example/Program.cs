@@ -64,7 +64,7 @@ namespace ScrapBankExample
             systems.AddComponent<HUDManager>();
             Terminal terminal = new GameObject("Terminal").AddComponent<Terminal>();
 
-            bool newShip = !client && !ES3.KeyExists("shipGrabbableItemNames", game.currentSaveFileName);
+            bool newShip = !client && !ES3.KeyExists("ShipItemNames", game.currentSaveFileName);
             foreach (string raw in newShip ? File.ReadAllLines(shipFile) : new string[0])
             {
                 string[] fields = raw.Split(',');

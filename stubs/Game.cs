@@ -51,7 +51,7 @@ public class Terminal : NetworkBehaviour
             ">OTHER\nList the other commands.\n\n" +
             ">STORAGE\nSee what is kept in storage.\n\n";
         unknownNode = ScriptableObject.CreateInstance<TerminalNode>();
-        unknownNode.displayText = "[There was no action supplied with the word.]\n\n";
+        unknownNode.displayText = "[The terminal does not know that word.]\n\n";
     }
 
     /// <summary>The player's keys: the text goes on the screen after what is shown.</summary>
@@ -148,9 +148,9 @@ public class StartOfRound : NetworkBehaviour
         if (!NetworkManager.Singleton.IsServer)
             return;
         string file = GameNetworkManager.Instance.currentSaveFileName;
-        UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits = ES3.Load("GroupCredits", file, 60);
-        TimeOfDay.Instance.quotaFulfilled = ES3.Load("QuotaFulfilled", file, 0);
-        TimeOfDay.Instance.profitQuota = ES3.Load("ProfitQuota", file, 130);
+        UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits = ES3.Load("Credits", file, 60);
+        TimeOfDay.Instance.quotaFulfilled = ES3.Load("QuotaMet", file, 0);
+        TimeOfDay.Instance.profitQuota = ES3.Load("QuotaTarget", file, 130);
         LoadShipGrabbableItems();
     }
 
@@ -158,9 +158,9 @@ public class StartOfRound : NetworkBehaviour
     private void LoadShipGrabbableItems()
     {
         string file = GameNetworkManager.Instance.currentSaveFileName;
-        string[] names = ES3.Load("shipGrabbableItemNames", file, new string[0]);
-        int[] values = ES3.Load("shipScrapValues", file, new int[0]);
-        bool[] scrap = ES3.Load("shipItemIsScrap", file, new bool[0]);
+        string[] names = ES3.Load("ShipItemNames", file, new string[0]);
+        int[] values = ES3.Load("ShipItemValues", file, new int[0]);
+        bool[] scrap = ES3.Load("ShipItemScrapFlags", file, new bool[0]);
         for (int i = 0; i < names.Length; i++)
             SpawnShipItem(names[i], values[i], scrap[i]);
     }
@@ -249,7 +249,7 @@ public class HUDManager : NetworkBehaviour
         globalNotificationSFX = AudioClip.Create("GlobalNotification", 22050, 1, 44100, false);
     }
 
-    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
+    public void DisplayTip(string headerText, string bodyText, bool isWarning, bool useSave, string prefsKey)
     {
         Console.WriteLine($"[HUD {(isWarning ? "warning" : "tip")}] {headerText}: {bodyText.Replace("\n", " / ")}");
     }
@@ -264,7 +264,7 @@ public class GameNetworkManager : MonoBehaviour
 {
     public static GameNetworkManager Instance;
 
-    public string currentSaveFileName = "LCSaveFile1";
+    public string currentSaveFileName = "SaveFile1";
     public bool isHostingGame;
 
     private void Awake()
@@ -278,7 +278,7 @@ public class GameNetworkManager : MonoBehaviour
         NetworkManager.Singleton.StartHost();
         isHostingGame = true;
         if (!ES3.FileExists(currentSaveFileName))
-            ES3.Save("FileGameVers", 1, currentSaveFileName);
+            ES3.Save("SaveVersion", 1, currentSaveFileName);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -293,18 +293,18 @@ public class GameNetworkManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SaveGameValues()
     {
-        ES3.Save("GroupCredits", UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits, currentSaveFileName);
-        ES3.Save("QuotaFulfilled", TimeOfDay.Instance.quotaFulfilled, currentSaveFileName);
-        ES3.Save("ProfitQuota", TimeOfDay.Instance.profitQuota, currentSaveFileName);
+        ES3.Save("Credits", UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits, currentSaveFileName);
+        ES3.Save("QuotaMet", TimeOfDay.Instance.quotaFulfilled, currentSaveFileName);
+        ES3.Save("QuotaTarget", TimeOfDay.Instance.profitQuota, currentSaveFileName);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SaveItemsInShip()
     {
         GrabbableObject[] items = Array.FindAll(UnityEngine.Object.FindObjectsOfType<GrabbableObject>(), g => g.isInShipRoom && g.NetworkObject.IsSpawned);
-        ES3.Save("shipGrabbableItemNames", Array.ConvertAll(items, g => g.itemProperties.itemName), currentSaveFileName);
-        ES3.Save("shipScrapValues", Array.ConvertAll(items, g => g.scrapValue), currentSaveFileName);
-        ES3.Save("shipItemIsScrap", Array.ConvertAll(items, g => g.itemProperties.isScrap), currentSaveFileName);
+        ES3.Save("ShipItemNames", Array.ConvertAll(items, g => g.itemProperties.itemName), currentSaveFileName);
+        ES3.Save("ShipItemValues", Array.ConvertAll(items, g => g.scrapValue), currentSaveFileName);
+        ES3.Save("ShipItemScrapFlags", Array.ConvertAll(items, g => g.itemProperties.isScrap), currentSaveFileName);
     }
 
     /// <summary>Leaves the game; a host saves as it leaves.</summary>
@@ -320,11 +320,11 @@ public class GameNetworkManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetSavedGameValues()
     {
-        ES3.Save("GroupCredits", 60, currentSaveFileName);
-        ES3.Save("QuotaFulfilled", 0, currentSaveFileName);
-        ES3.Save("ProfitQuota", 130, currentSaveFileName);
-        ES3.DeleteKey("shipGrabbableItemNames", currentSaveFileName);
-        ES3.DeleteKey("shipScrapValues", currentSaveFileName);
-        ES3.DeleteKey("shipItemIsScrap", currentSaveFileName);
+        ES3.Save("Credits", 60, currentSaveFileName);
+        ES3.Save("QuotaMet", 0, currentSaveFileName);
+        ES3.Save("QuotaTarget", 130, currentSaveFileName);
+        ES3.DeleteKey("ShipItemNames", currentSaveFileName);
+        ES3.DeleteKey("ShipItemValues", currentSaveFileName);
+        ES3.DeleteKey("ShipItemScrapFlags", currentSaveFileName);
     }
 }

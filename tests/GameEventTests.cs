@@ -10,7 +10,7 @@ namespace ScrapBank.Tests
     /// game methods.</summary>
     public class GameEventTests : TestGame
     {
-        private const string Save = "LCSaveFile1";
+        private const string Save = "SaveFile1";
 
         private string RollbackFile => Path.Combine(Folder, Save + ".scrapbank.rollback");
 
@@ -66,8 +66,8 @@ namespace ScrapBank.Tests
             Enter("scrap 40");
             Terminal.groupCredits = 500;
             GameNetworkManager.Instance.Disconnect();
-            Assert.Equal(60, ES3.Load("GroupCredits", Save, 0));
-            Assert.Equal(3, ES3.Load("shipGrabbableItemNames", Save, new string[0]).Length);
+            Assert.Equal(60, ES3.Load("Credits", Save, 0));
+            Assert.Equal(3, ES3.Load("ShipItemNames", Save, new string[0]).Length);
             Assert.False(ScrapBankManager.AllowDisconnectTimeVanillaSave("SaveGameValues"));
 
             Stopwatch clock = Stopwatch.StartNew();
@@ -85,7 +85,7 @@ namespace ScrapBank.Tests
             Start();
             Terminal.groupCredits = 500;
             GameNetworkManager.Instance.Disconnect();
-            Assert.Equal(500, ES3.Load("GroupCredits", Save, 0));
+            Assert.Equal(500, ES3.Load("Credits", Save, 0));
         }
 
         [Fact]
@@ -135,7 +135,7 @@ namespace ScrapBank.Tests
             Start();
             Frames(2);
             Assert.Equal(new[] { "Bottles", "Large axle" }, ShipNames());
-            Assert.Equal(2, ES3.Load("shipGrabbableItemNames", Save, new string[0]).Length);
+            Assert.Equal(2, ES3.Load("ShipItemNames", Save, new string[0]).Length);
             Assert.Equal(40, BankState.Balance);
             Assert.False(SaveStore.TryGetStorePending(out _));
         }
@@ -174,7 +174,7 @@ namespace ScrapBank.Tests
             Assert.Equal(quota, TimeOfDay.Instance.quotaFulfilled);
             Assert.Equal(300, BankState.Balance);
             Assert.Equal(locked, BankState.RecoveryRequired);
-            Assert.Equal(credits, ES3.Load("GroupCredits", Save, 0));
+            Assert.Equal(credits, ES3.Load("Credits", Save, 0));
         }
 
         [Fact]
@@ -195,9 +195,9 @@ namespace ScrapBank.Tests
         {
             Start();
             Assert.True(SaveStore.TryCreateVanillaRollbackSnapshot(out _));
-            ES3.Save("GroupCredits", 999, Save);
+            ES3.Save("Credits", 999, Save);
             Assert.True(SaveStore.TryCreateVanillaRollbackSnapshot(out _));
-            Assert.False(ES3.KeyExists("GroupCredits", Save + ".scrapbank.rollback"));
+            Assert.False(ES3.KeyExists("Credits", Save + ".scrapbank.rollback"));
         }
     }
 }

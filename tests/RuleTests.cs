@@ -58,7 +58,7 @@ namespace ScrapBank.Tests
         {
             Start(config: new[] { "[Safety]", "BackupBeforeStore = " + setting });
             Enter("scrap all");
-            Assert.Equal(backup, File.Exists(Path.Combine(Folder, "LCSaveFile1.bac")));
+            Assert.Equal(backup, File.Exists(Path.Combine(Folder, "SaveFile1.bac")));
         }
 
         [Fact]

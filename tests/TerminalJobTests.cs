@@ -51,7 +51,7 @@ namespace ScrapBank.Tests
         public void Balance_is_loaded_from_the_save_and_shows_the_recovery_lock()
         {
             Start();
-            ES3.Save<long>(SaveStore.BalanceKey, 750L, "LCSaveFile1");
+            ES3.Save<long>(SaveStore.BalanceKey, 750L, "SaveFile1");
             BankState.ResetLocal();
             Assert.Contains("Scrap Money : $750", Enter("scrapmoney"));
             BankState.RecoveryRequired = true;
@@ -170,7 +170,7 @@ namespace ScrapBank.Tests
         public void Sell_at_the_company_pays_credits_and_quota_with_the_popup_and_sounds()
         {
             Start(moon: Company, rate: 0.3f, config: new[] { "[Terminal]", "EnableSellAlias = true" });
-            ES3.Save<long>(SaveStore.BalanceKey, 1000L, "LCSaveFile1");
+            ES3.Save<long>(SaveStore.BalanceKey, 1000L, "SaveFile1");
             BankState.ResetLocal();
 
             // Truncated toward zero: $101 at 30% pays $30 and takes all $101.
@@ -198,7 +198,7 @@ namespace ScrapBank.Tests
         public void Sell_is_refused_away_from_the_company_and_on_a_zero_payout()
         {
             Start();
-            ES3.Save<long>(SaveStore.BalanceKey, 1000L, "LCSaveFile1");
+            ES3.Save<long>(SaveStore.BalanceKey, 1000L, "SaveFile1");
             Assert.Contains("SELL is only available at The Company.", Enter("banksell all"));
 
             // The second start continues the save and loads its $1,000.
@@ -211,9 +211,9 @@ namespace ScrapBank.Tests
         public void Bare_sell_is_left_to_the_game_unless_EnableSellAlias_is_on()
         {
             Start(moon: Company);
-            ES3.Save<long>(SaveStore.BalanceKey, 100L, "LCSaveFile1");
+            ES3.Save<long>(SaveStore.BalanceKey, 100L, "SaveFile1");
             BankState.ResetLocal();
-            Assert.Contains("[There was no action supplied with the word.]", Enter("sell all"));
+            Assert.Contains("[The terminal does not know that word.]", Enter("sell all"));
             Assert.Equal(60, Terminal.groupCredits);
             Assert.Contains("SALE COMPLETE", Enter("scrapsell all"));
         }
