@@ -17,7 +17,7 @@ namespace ScrapBankExample
     {
         /// <summary>
         /// Makes the game's scene as host on the save kept in saveFolder, with the loader's plug-in,
-        /// landed on the moon when one is named (in orbit at Experimentation otherwise), and runs the
+        /// landed on the moon when one is named (in orbit at Quarry otherwise), and runs the
         /// first frame, where the round reads the save. A save with no ship yet gets the ship's scrap
         /// from shipFile. With a port, clients can join on it.
         /// </summary>
@@ -57,7 +57,7 @@ namespace ScrapBankExample
             GameObject systems = new GameObject("Systems");
             StartOfRound round = systems.AddComponent<StartOfRound>();
             round.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
-            round.currentLevel.PlanetName = moon ?? "41 Experimentation";
+            round.currentLevel.PlanetName = moon ?? "12 Quarry";
             round.inShipPhase = moon == null;
             round.companyBuyingRate = companyBuyingRate;
             systems.AddComponent<TimeOfDay>();

@@ -49,7 +49,7 @@ public class Terminal : NetworkBehaviour
             ">STORE\nBrowse the ship's catalogue of tools.\n\n" +
             ">BESTIARY\nRead the notes on creatures met so far.\n\n" +
             ">OTHER\nList the other commands.\n\n" +
-            ">STORAGE\nSee what is kept in storage.\n\n";
+            ">LOCKER\nSee what is kept in the locker.\n\n";
         unknownNode = ScriptableObject.CreateInstance<TerminalNode>();
         unknownNode.displayText = "[The terminal does not know that word.]\n\n";
     }
@@ -96,11 +96,6 @@ public class GrabbableObject : NetworkBehaviour
     public bool isHeld;
     public bool isPocketed;
     public PlayerControllerB playerHeldBy;
-
-    public void SetScrapValue(int setValueTo)
-    {
-        scrapValue = setValueTo;
-    }
 
     protected internal override void OnSynchronize(FastBufferWriter writer)
     {
@@ -203,7 +198,7 @@ public class StartOfRound : NetworkBehaviour
         item.itemProperties = ScriptableObject.CreateInstance<Item>();
         item.itemProperties.itemName = itemName;
         item.itemProperties.isScrap = isScrap;
-        item.SetScrapValue(scrapValue);
+        item.scrapValue = scrapValue;
         item.isInShipRoom = true;
         networkObject.Spawn();
         return item;
@@ -249,14 +244,14 @@ public class HUDManager : NetworkBehaviour
         globalNotificationSFX = AudioClip.Create("GlobalNotification", 22050, 1, 44100, false);
     }
 
-    public void DisplayTip(string headerText, string bodyText, bool isWarning, bool useSave, string prefsKey)
+    public void DisplayTip(string header, string body, bool warning, bool remember, string key)
     {
-        Console.WriteLine($"[HUD {(isWarning ? "warning" : "tip")}] {headerText}: {bodyText.Replace("\n", " / ")}");
+        Console.WriteLine($"[HUD {(warning ? "warning" : "tip")}] {header}: {body.Replace("\n", " / ")}");
     }
 
-    public void DisplayCreditsEarning(int creditsEarned, GrabbableObject[] objectsSold, int newGroupCredits)
+    public void DisplayCreditsEarning(int earned, GrabbableObject[] sold, int credits)
     {
-        Console.WriteLine($"[HUD popup] Paid ${creditsEarned} for {objectsSold.Length} item(s). Credits: ${newGroupCredits}");
+        Console.WriteLine($"[HUD popup] Paid ${earned} for {sold.Length} item(s). Credits: ${credits}");
     }
 }
 

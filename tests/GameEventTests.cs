@@ -102,7 +102,7 @@ namespace ScrapBank.Tests
 
             // Routed away, the window closes even while it was open.
             StartOfRound.Instance.StartGame();
-            StartOfRound.Instance.currentLevel.PlanetName = "41 Experimentation";
+            StartOfRound.Instance.currentLevel.PlanetName = "12 Quarry";
             Assert.False(ScrapBankManager.IsAtCompany());
         }
 

@@ -32,7 +32,7 @@ namespace ScrapBank.Tests
         public void Help_shows_the_bank_entry_after_the_other_section_once()
         {
             Start();
-            Assert.Matches(">OTHER\n.+\n\n>BANK\n.+\n\n>STORAGE", Enter("help"));
+            Assert.Matches(">OTHER\n.+\n\n>BANK\n.+\n\n>LOCKER", Enter("help"));
             Assert.Single(Regex.Matches(Enter("help"), ">BANK"));
         }
 
