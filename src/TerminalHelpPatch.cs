@@ -46,11 +46,11 @@ namespace ELNEVEX.ScrapBank
                 }
 
                 int otherStart = h.IndexOf(">OTHER", StringComparison.OrdinalIgnoreCase);
-                // Inserts just after the OTHER section; falls back to appending when no section
-                // end is found.
+                // Inserts just after the OTHER section; falls back to appending, on a line of its
+                // own, when no section end is found or the section runs to the end of the text.
                 int insertionPoint = FindSectionEnd(h, otherStart);
 
-                if (insertionPoint >= 0)
+                if (insertionPoint >= 0 && insertionPoint < h.Length)
                 {
                     node.displayText = h.Insert(
                         insertionPoint,

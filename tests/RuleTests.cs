@@ -108,6 +108,7 @@ namespace ScrapBank.Tests
         [Theory]
         [InlineData(">MOONS\r\n\r\n>STORE\r\n\r\n>BESTIARY\r\n\r\n>OTHER\r\nx\r\n\r\n>END", ">OTHER\r\nx\r\n\r\n>BANK\n")]
         [InlineData(">MOONS >STORE >BESTIARY\n>OTHER\nx\ny", ">OTHER\nx\n>BANK\n")]
+        [InlineData(">MOONS >STORE >BESTIARY\n>OTHER\nx", ">OTHER\nx\n>BANK\n")]
         public void The_bank_entry_goes_after_the_other_section_in_any_line_ending(string page, string expected)
         {
             Start();
