@@ -66,6 +66,8 @@ namespace ELNEVEX.ScrapBank
             }
             else
             {
+                // A balance heard in an earlier game is not this host's, so the next BANK asks for it.
+                BankState.ResetLocal();
                 messaging.RegisterNamedMessageHandler(StoreResultMessage, OnStoreResult);
                 messaging.RegisterNamedMessageHandler(SellResultMessage, (sender, reader) =>
                 {

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using ELNEVEX.ScrapBank;
+using HarmonyLib;
 using ScrapBankExample;
 using UnityEngine;
 using Xunit;
@@ -18,6 +19,7 @@ namespace ScrapBank.Tests
     {
         private const string Company = "71 Gordion";
         private Process _host;
+        private int _port;
         private readonly StringBuilder _hostOutput = new StringBuilder();
 
         /// <summary>Starts the host example on a free port with the ship file and settings, and
@@ -27,7 +29,7 @@ namespace ScrapBank.Tests
             string ship = Prepare(Ship, hostConfig);
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            int port = _port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
 
             string args = $"\"{typeof(ExampleGame).Assembly.Location}\" --save \"{Folder}\" --ship \"{ship}\" --host {port}";
@@ -84,6 +86,22 @@ namespace ScrapBank.Tests
             Assert.Contains("Scrap Money : $0", Enter("bank"));
             WaitFor(() => BankState.Balance == 100);
             Assert.Contains("Scrap Money : $100", Enter("scrapmoney"));
+        }
+
+        [Fact]
+        public void A_client_that_joins_again_asks_the_host_for_the_balance_again()
+        {
+            Join(null, null);
+            Host("scrap 100");
+            WaitFor(() => BankState.Balance == 100);
+            GameNetworkManager.Instance.Disconnect();
+            Host("scrap 45");
+            SpinWait.SpinUntil(() => HostOutput().Contains("Balance: $145"), 10000);
+
+            new Harmony("tests").UnpatchAll(PluginInfo.PLUGIN_GUID);
+            Terminal = ExampleGame.StartClient(Path.Combine(Folder, "client"), null, 1f, (ushort)_port);
+            Enter("bank");
+            WaitFor(() => BankState.Balance == 145);
         }
 
         [Fact]
