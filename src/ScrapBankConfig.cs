@@ -32,8 +32,7 @@ namespace ELNEVEX.ScrapBank
                 false,
                 "Unsafe. If false, scrap held or pocketed by a player is never stored.");
 
-            // This is read as a count per frame; the shown code sets no lower or upper bound on
-            // it.
+            // This is read as a count per frame; StoreRoutine clamps it to 1..200.
             DespawnBatchSize = config.Bind(
                 "Storage",
                 "DespawnBatchSize",
