@@ -327,14 +327,13 @@ internal static class ScrapBankManager
             return "=== SHIP SCRAP ===\nNo eligible scrap in ship.";
 
         int totalItems = groups.Sum(g => g.Items.Count);
-        int pageSize = ShipListPageSize;
         // Ceiling division with a minimum of one page. For example, 23 groups at 10 per page gives
         // 3 pages, and 0 groups gives 1 page. An out-of-range page is clamped rather than
         // rejected.
-        int maxPage = Math.Max(1, (groups.Count + pageSize - 1) / pageSize);
+        int maxPage = Math.Max(1, (groups.Count + ShipListPageSize - 1) / ShipListPageSize);
         page = Mathf.Clamp(page, 1, maxPage);
-        int start = (page - 1) * pageSize;
-        int end = Math.Min(start + pageSize, groups.Count);
+        int start = (page - 1) * ShipListPageSize;
+        int end = Math.Min(start + ShipListPageSize, groups.Count);
         long totalValue = groups.Sum(g => g.TotalValue);
 
         List<string> lines = new()

@@ -561,14 +561,14 @@ namespace ELNEVEX.ScrapBank
         /// </summary>
         private static string SelectListItem(int rowNumber)
         {
-            if (rowNumber <= 0 || rowNumber > 10)
+            if (rowNumber <= 0 || rowNumber > ScrapBankManager.ShipListPageSize)
             {
                 return string.Format(
                     "Choose 1-{0}, or use SCRAP LIST <page>.",
-                    10);
+                    ScrapBankManager.ShipListPageSize);
             }
 
-            int absoluteIndex = ((_activeListPage - 1) * 10) + rowNumber;
+            int absoluteIndex = ((_activeListPage - 1) * ScrapBankManager.ShipListPageSize) + rowNumber;
             return PrepareStoreOneAbsolute(absoluteIndex, rowNumber);
         }
 
