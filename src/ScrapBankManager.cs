@@ -387,10 +387,10 @@ internal static class ScrapBankManager
                      .OrderBy(g => Math.Max(0, g.scrapValue))
                      .ThenBy(g => g.NetworkObject != null ? g.NetworkObject.NetworkObjectId : ulong.MaxValue))
         {
-            NetworkObject? no = g.NetworkObject;
-            if (no == null || !no.IsSpawned)
+            NetworkObject? networkObject = g.NetworkObject;
+            if (networkObject == null || !networkObject.IsSpawned)
                 continue;
-            choices.Add(new ScrapItemChoice(no.NetworkObjectId, Math.Max(0, g.scrapValue)));
+            choices.Add(new ScrapItemChoice(networkObject.NetworkObjectId, Math.Max(0, g.scrapValue)));
         }
 
         return choices.Count > 0;
@@ -617,8 +617,8 @@ internal static class ScrapBankManager
 
             try
             {
-                NetworkObject? no = g.NetworkObject;
-                if (no == null || !no.IsSpawned)
+                NetworkObject? networkObject = g.NetworkObject;
+                if (networkObject == null || !networkObject.IsSpawned)
                 {
                     Plugin.Log.LogWarning("Skipped non-spawned scrap during STORE: " + GetStableName(g));
                     continue;
@@ -626,7 +626,7 @@ internal static class ScrapBankManager
 
                 // An item is counted only after Despawn returns without an exception. A despawn
                 // that fails is logged, and its value is not added.
-                no.Despawn(true);
+                networkObject.Despawn(true);
                 removed++;
                 // The checked addition turns a long overflow into an exception. The catch below
                 // handles that exception, so the item is logged as not despawned even though it is
@@ -1406,10 +1406,10 @@ internal static class ScrapBankManager
                 continue;
             try
             {
-                NetworkObject? no = g.NetworkObject;
-                if (no != null && no.IsSpawned)
+                NetworkObject? networkObject = g.NetworkObject;
+                if (networkObject != null && networkObject.IsSpawned)
                 {
-                    no.Despawn(true);
+                    networkObject.Despawn(true);
                     // A count goes down only when an item is actually despawned.
                     remaining[key] = count - 1;
                     removed++;

@@ -25,41 +25,41 @@ namespace ELNEVEX.ScrapBank
                     return;
                 }
 
-                string h = node.displayText;
+                string helpText = node.displayText;
                 // Guards against inserting the entry twice, since the node object keeps the edited
                 // text between loads.
-                if (h.IndexOf(">BANK", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (helpText.IndexOf(">BANK", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return;
                 }
 
                 // The main help page is recognised only when all four section headers appear
                 // together; any other node is left untouched.
-                bool looksLikeMainHelp = h.IndexOf(">MOONS", StringComparison.OrdinalIgnoreCase) >= 0 &&
-                                         h.IndexOf(">STORE", StringComparison.OrdinalIgnoreCase) >= 0 &&
-                                         h.IndexOf(">BESTIARY", StringComparison.OrdinalIgnoreCase) >= 0 &&
-                                         h.IndexOf(">OTHER", StringComparison.OrdinalIgnoreCase) >= 0;
+                bool looksLikeMainHelp = helpText.IndexOf(">MOONS", StringComparison.OrdinalIgnoreCase) >= 0 &&
+                                         helpText.IndexOf(">STORE", StringComparison.OrdinalIgnoreCase) >= 0 &&
+                                         helpText.IndexOf(">BESTIARY", StringComparison.OrdinalIgnoreCase) >= 0 &&
+                                         helpText.IndexOf(">OTHER", StringComparison.OrdinalIgnoreCase) >= 0;
 
                 if (!looksLikeMainHelp)
                 {
                     return;
                 }
 
-                int otherStart = h.IndexOf(">OTHER", StringComparison.OrdinalIgnoreCase);
+                int otherStart = helpText.IndexOf(">OTHER", StringComparison.OrdinalIgnoreCase);
                 // Inserts just after the OTHER section; falls back to appending, on a line of its
                 // own, when no section end is found or the section runs to the end of the text.
-                int insertionPoint = FindSectionEnd(h, otherStart);
+                int insertionPoint = FindSectionEnd(helpText, otherStart);
 
-                if (insertionPoint >= 0 && insertionPoint < h.Length)
+                if (insertionPoint >= 0 && insertionPoint < helpText.Length)
                 {
-                    node.displayText = h.Insert(
+                    node.displayText = helpText.Insert(
                         insertionPoint,
                         ">BANK\n스크랩 은행을 열고 저장/판매 명령어를 봅니다.\n\n");
                 }
                 else
                 {
-                    node.displayText = h +
-                                       (h.EndsWith("\n") ? "" : "\n") +
+                    node.displayText = helpText +
+                                       (helpText.EndsWith("\n") ? "" : "\n") +
                                        ">BANK\n스크랩 은행을 열고 저장/판매 명령어를 봅니다.\n\n";
                 }
             }
