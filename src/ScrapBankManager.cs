@@ -98,7 +98,7 @@ internal static class ScrapBankManager
     /// Tries each host in turn and starts the routine on the first one that is active in the
     /// hierarchy. If no host is active, nothing runs and the caller must undo any busy flag it set.
     /// </summary>
-    private static bool TryStartRoutine(System.Collections.IEnumerator routine, string purpose)
+    private static bool TryStartRoutine(IEnumerator routine, string purpose)
     {
         if (routine == null)
         {
@@ -824,7 +824,7 @@ internal static class ScrapBankManager
 
         // Clears checkpoint flags left over from an earlier session before the save is read.
         ResetCheckpointTracking();
-        if (!SaveStore.TryLoadBalance(out long bal, out string err))
+        if (!SaveStore.TryLoadBalance(out _, out string err))
         {
             Plugin.Log.LogError("ScrapBank persistence disabled for this session: " + err);
             return;
