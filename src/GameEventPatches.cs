@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Unity.Netcode;
 
 namespace ELNEVEX.ScrapBank
 {
@@ -15,7 +14,7 @@ namespace ELNEVEX.ScrapBank
         [HarmonyPrefix]
         private static void BeforeRoundStart()
         {
-            if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer)
+            if (ScrapBankManager.IsServer)
             {
                 ScrapBankManager.RestorePendingRollbackBeforeVanillaLoad();
             }
